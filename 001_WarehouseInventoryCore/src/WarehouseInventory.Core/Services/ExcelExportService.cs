@@ -33,8 +33,8 @@ public sealed class ExcelExportService
         }
 
         List<Owner> owners = (options.OwnerIds.Count == 0
-                ? _repository.GetOwners(includeHidden: false)
-                : _repository.GetOwners(includeHidden: true)
+                ? _repository.GetOwners(includeInactive: false)
+                : _repository.GetOwners(includeInactive: true)
                     .Where(o => options.OwnerIds.Contains(o.Id)))
             .OrderBy(o => o.DisplayOrder)
             .ToList();
@@ -49,7 +49,7 @@ public sealed class ExcelExportService
 
         using var workbook = new XLWorkbook();
 
-        if (options.Layout == ExportLayout.OneSheetPerOwner)
+        if (options.Layout == SheetLayout.OneSheetPerOwner)
         {
             foreach (Owner owner in owners)
             {

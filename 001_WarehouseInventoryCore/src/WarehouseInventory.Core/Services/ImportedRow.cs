@@ -16,7 +16,7 @@ public sealed class ImportedRow
     public string Aisle { get; set; } = "";
     public string UnitOfMeasure { get; set; } = "";
     public string Notes { get; set; } = "";
-    public IReadOnlySet<string> Columns { get; set; } = new HashSet<string>();
+    public ISet<string> Columns { get; set; } = new HashSet<string>();
     public int? PartId { get; set; }
 
     public bool IdTrusted { get; set; }

@@ -92,8 +92,8 @@ public sealed class UpdateService
             {
                 response.EnsureSuccessStatusCode();
                 long total = response.Content.Headers.ContentLength ?? manifest.Size;
-                await using Stream source = await response.Content.ReadAsStreamAsync(cancellation).ConfigureAwait(false);
-                await using FileStream file = File.Create(partial);
+                using Stream source = await response.Content.ReadAsStreamAsync(cancellation).ConfigureAwait(false);
+                using FileStream file = File.Create(partial);
                 byte[] buffer = new byte[81_920];
                 long done = 0;
                 int read;

@@ -1,6 +1,5 @@
 using WarehouseInventory.Core.Data;
 using WarehouseInventory.Core.Models;
-using WarehouseInventory.Core.Utilities;
 
 namespace WarehouseInventory.Core.Services;
 

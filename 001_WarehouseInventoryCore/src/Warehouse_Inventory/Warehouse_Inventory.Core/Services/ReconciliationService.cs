@@ -60,6 +60,73 @@ public sealed class ReconciliationService
         _repository = repository;
     }
 
+    /// <summary>What applying the workbook would change, row by row. Nothing is written here.</summary>
+    public ChangeSet Compare(ImportResult import)
+    {
+        var changeSet = new ChangeSet();
+        var owners = _repository.GetOwners(includeInactive: true)
+            .ToDictionary(o => o.Code, o => o, StringComparer.OrdinalIgnoreCase);
+        var ownerIdsInFile = new HashSet<int>();
+        var seenPartIds = new HashSet<int>();
+
+        foreach (var row in import.Rows)
+        {
+            if (!owners.TryGetValue(row.OwnerCode, out var owner))
+            {
+                changeSet.Changes.Add(Unresolved(row, row.OwnerCode,
+                    $"There is no owner {row.OwnerCode} - add it under File ▸ Settings ▸ Owners, or correct the cell."));
+                continue;
+            }
+            ownerIdsInFile.Add(owner.Id);
+
+            var gone = "";
+            var existing = row.TrustedId is int id ? MatchById(row, owner, id, changeSet, out gone) : null;
+            if (existing is null && gone.Length == 0) existing = MatchByIdentity(row, owner.Id);
+
+            if (existing is null)
+            {
+                changeSet.Changes.Add(new PartChange
+                {
+                    Kind = ChangeKind.NewPart,
+                    OwnerCode = owner.Code,
+                    PartNumber = row.PartNumber,
+                    Location = Location(row.Section, row.Aisle),
+                    Row = row,
+                    Fields = Diff(new Part(), row),
+                    Note = gone,
+                    Selected = gone.Length == 0,
+                });
+            }
+            else if (!seenPartIds.Add(existing.Id))
+            {
+                changeSet.Changes.Add(Unresolved(row, owner.Code,
+                    $"Another row of this file is also {existing.ManufacturerPartNumber} at {existing.Location} - only one of them can update it."));
+            }
+            else if (Diff(existing, row) is { Count: > 0 } fields)
+            {
+                changeSet.Changes.Add(new PartChange
+                {
+                    Kind = ChangeKind.Updated,
+                    OwnerCode = owner.Code,
+                    PartNumber = existing.ManufacturerPartNumber,
+                    Location = existing.Location,
+                    Existing = existing,
+                    Row = row,
+                    Fields = fields,
+                    Selected = true,
+                });
+            }
+            else
+            {
+                changeSet.UnchangedCount++;
+            }
+        }
+
+        AddMissing(changeSet, ownerIdsInFile, seenPartIds);
+        changeSet.Warnings.AddRange(import.Warnings);
+        return changeSet;
+    }
+
     private static PartChange Unresolved(ImportedRow row, string ownerCode, string note)
     {
         return new PartChange
