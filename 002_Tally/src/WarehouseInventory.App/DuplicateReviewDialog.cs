@@ -228,7 +228,7 @@ public sealed class DuplicateReviewDialog : Form
         {
             DuplicateReason.SpeltDifferently =>
                 "The same part number written more than one way. Merging fixes the spelling as well as the quantity.",
-            DuplicateReason.SameToolTwice =>
+            DuplicateReason.PossiblySameTool =>
                 "Same model and holder with no serial to tell them apart. If they really are two tools, leave this alone.",
             _ =>
                 "The same part in more than one place. Merge only if the stock is really in one place."
@@ -236,7 +236,7 @@ public sealed class DuplicateReviewDialog : Form
         _rowBack = group.Reason switch
         {
             DuplicateReason.SpeltDifferently => SpeltDifferentlyBack,
-            DuplicateReason.SameToolTwice => ToolBack,
+            DuplicateReason.PossiblySameTool => ToolBack,
             _ => SeveralPlacesBack
         };
         PaintRows();
@@ -268,7 +268,7 @@ public sealed class DuplicateReviewDialog : Form
             return;
 
         // Merging the same tool twice keeps one tool, so no summed quantity is quoted there.
-        var effect = group.Reason == DuplicateReason.SameToolTwice
+        var effect = group.Reason == DuplicateReason.PossiblySameTool
             ? "The kept row stays one tool"
             : $"The kept row will hold {group.TotalQuantity} item(s)";
 

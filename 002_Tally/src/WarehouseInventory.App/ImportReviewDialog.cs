@@ -190,9 +190,9 @@ public sealed class ImportReviewDialog : Form
 			DataGridViewCellStyle style = row.DefaultCellStyle;
 			style.BackColor = changeRow.Change.Kind switch
 			{
-				ChangeKind.New => NewBack,
-				ChangeKind.QuantityChanged => ChangedBack,
-				ChangeKind.Missing => MissingBack,
+				ChangeKind.NewPart => NewBack,
+				ChangeKind.Updated => ChangedBack,
+				ChangeKind.MissingFromFile => MissingBack,
 				_ => AttentionBack,
 			};
 

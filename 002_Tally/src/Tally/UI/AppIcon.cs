@@ -28,6 +28,9 @@ public static class AppIcon
     /// </summary>
     public static void Apply(Form form)
     {
+        // Every form comes through here as it is built, so this is also where the text size
+        // chosen in the settings reaches it: net48 has no Application.SetDefaultFont.
+        form.Font = UiTheme.BaseFont;
         if (Loaded.Value is { } icon) form.Icon = icon;
     }
 

@@ -44,7 +44,6 @@ internal static class Program
         var settings = SettingsService.Load();
 
         UiTheme.Apply(settings);
-        Application.SetDefaultFont(UiTheme.BaseFont);
 
         if (brought.Count > 0)
         {
