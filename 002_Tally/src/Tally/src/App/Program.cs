@@ -281,7 +281,7 @@ internal static class Program
     /// </summary>
     private static void Relaunch(bool demo)
     {
-        var path = Environment.ProcessPath;
+        var path = Application.ExecutablePath;  // the program itself, also where a runtime such as Mono hosts it
         if (path is null) return;
         try
         {
