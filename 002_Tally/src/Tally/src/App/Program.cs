@@ -66,7 +66,9 @@ internal static class Program
         if (repository is null) return;
 
         var backups = new BackupService(repository);
+        var opened = repository;
         if (!VerifyOrRecover(ref repository, backups, databasePath)) return;
+        if (repository != opened) backups = new BackupService(repository);  // the restored file, reopened
 
         TryBackup(backups, "startup", settings.KeepBackups);
 
