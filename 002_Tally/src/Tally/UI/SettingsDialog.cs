@@ -95,9 +95,9 @@ public sealed class SettingsDialog : Form
         Check(stack, "Require a reason on count changes", _settings.RequireNoteOnCountChange, (s, on) => s.RequireNoteOnCountChange = on);
         Check(stack, "Colour rows by status", _settings.ColorRowsByStatus, (s, on) => s.ColorRowsByStatus = on);
 
-        FillColors();
+        AddColorButtons();
         var reset = new Button { Text = "Reset colours", AutoSize = true };
-        reset.Click += (_, _) => { Change(s => s.StatusColors.ResetToDefaults()); FillColors(); };
+        reset.Click += (_, _) => { Change(s => s.StatusColors.ResetToDefaults()); ShowColors(); };
         _colors.Controls.Add(reset);
         Row(stack, "Status colours", _colors);
 
@@ -109,9 +109,8 @@ public sealed class SettingsDialog : Form
     }
 
     // One button a status, showing its colour; a click picks another.
-    private void FillColors()
+    private void AddColorButtons()
     {
-        var palette = _settings.StatusColors;
         var entries = new (string Name, StockStatus Status, Action<StatusPalette, string> Set)[]
         {
             ("Out of stock", StockStatus.OutOfStock, (p, hex) => p.OutOfStock = hex),
@@ -119,29 +118,25 @@ public sealed class SettingsDialog : Form
             ("At min", StockStatus.AtMinimum, (p, hex) => p.AtMinimum = hex),
             ("Over max", StockStatus.OverMaximum, (p, hex) => p.OverMaximum = hex),
         };
-        while (_colors.Controls.Count > 0 && _colors.Controls[0] is Button { Tag: StockStatus }) _colors.Controls.RemoveAt(0);
-        for (var i = 0; i < entries.Length; i++)
+        foreach (var (name, status, set) in entries)
         {
-            var (name, status, set) = entries[i];
-            var button = new Button
-            {
-                Text = name,
-                Tag = status,
-                AutoSize = true,
-                FlatStyle = FlatStyle.Flat,
-                BackColor = ColorTranslator.FromHtml(palette.For(status)),
-            };
+            var button = new Button { Text = name, Tag = status, AutoSize = true, FlatStyle = FlatStyle.Flat };
             button.Click += (_, _) =>
             {
                 using var pick = new ColorDialog { Color = button.BackColor, FullOpen = true };
                 if (pick.ShowDialog(this) != DialogResult.OK) return;
-                var hex = StatusPalette.ToHex(pick.Color.R, pick.Color.G, pick.Color.B);
-                Change(s => set(s.StatusColors, hex));
-                button.BackColor = pick.Color;
+                Change(s => set(s.StatusColors, StatusPalette.ToHex(pick.Color.R, pick.Color.G, pick.Color.B)));
+                ShowColors();
             };
             _colors.Controls.Add(button);
-            _colors.Controls.SetChildIndex(button, i);
         }
+        ShowColors();
+    }
+
+    private void ShowColors()
+    {
+        foreach (Control control in _colors.Controls)
+            if (control.Tag is StockStatus status) control.BackColor = ColorTranslator.FromHtml(_settings.StatusColors.For(status));
     }
 
     private void Check(TableLayoutPanel stack, string text, bool value, Action<AppSettings, bool> set)
