@@ -55,6 +55,8 @@ public sealed class ExcelTests : IDisposable
             sheet.Cell(last + 1, headers["Manufacturer Part #"]).Value = "NEW-1";
             sheet.Cell(last + 1, headers["Quantity"]).Value = 3;
             sheet.Cell(last + 1, headers["Section"]).Value = "C";
+            var tools = workbook.Worksheet("TOOLS");
+            tools.Search("T-0001").Single().Value = "T-0050";
             workbook.Save();
         }
 
@@ -62,20 +64,21 @@ public sealed class ExcelTests : IDisposable
         Assert.Contains(read.Warnings, w => w.Contains("'Reorder'"));
         var changes = new ReconciliationService(Repo).Compare(read);
 
-        Assert.Equal((1, 1, 1), (changes.NewCount, changes.UpdatedCount, changes.MissingCount));
-        Assert.Equal(26, changes.UnchangedCount);
-        var updated = changes.Changes.Single(c => c.Kind == ChangeKind.Updated);
-        Assert.Equal("Quantity 48 -> 40", updated.Summary);
-        Assert.True(updated.Selected);
+        Assert.Equal((1, 2, 1), (changes.NewCount, changes.UpdatedCount, changes.MissingCount));
+        Assert.Equal(25, changes.UnchangedCount);
+        var updated = changes.Changes.Where(c => c.Kind == ChangeKind.Updated).ToList();
+        Assert.Equal(["Quantity 48 -> 40", "Asset tag T-0001 -> T-0050"], updated.Select(c => c.Summary));
+        Assert.All(updated, c => Assert.True(c.Selected));
         Assert.False(changes.Changes.Single(c => c.Kind == ChangeKind.MissingFromFile).CanApply);
 
-        Assert.Equal(2, new ReconciliationService(Repo).Apply(changes.Changes, "export.xlsx"));
+        Assert.Equal(3, new ReconciliationService(Repo).Apply(changes.Changes, "export.xlsx"));
         var parts = Repo.Search(PartFilter.All);
         var changed = parts.Single(p => p.ManufacturerPartNumber == "SR-T20");
         Assert.Equal(40, changed.Quantity);
         Assert.Equal("Imported from export.xlsx", Repo.GetHistoryForPart(changed.Id)[0].Note);
         Assert.Equal(3, parts.Single(p => p.ManufacturerPartNumber == "NEW-1").Quantity);
         Assert.Contains(parts, p => p.ManufacturerPartNumber == "HG-KR23");
+        Assert.Contains(parts, p => p.AssetTag == "T-0050");
     }
 
     [Fact] // J14: rows that cannot be matched safely are left for the person to decide

@@ -28,28 +28,31 @@ public sealed class SqlitePartRepository : IPartRepository, IDatabaseMaintenance
         _connection = new SqliteConnection(builder.ToString());
         _connection.Open();
 
-        _connection.Execute("PRAGMA foreign_keys = ON;");
-
-        // journal_mode is read back rather than assumed: a network or VM filesystem can refuse
-        // WAL and SQLite falls back to DELETE silently.
-        JournalMode = _connection.ExecuteScalar<string>("PRAGMA journal_mode = WAL;") ?? "unknown";
-
-        // FULL makes a power cut or a host crash during a save cost at most the transaction
-        // that was in flight, never the whole database.
-        _connection.Execute("PRAGMA synchronous = FULL;");
-
-        // A write is a multi-statement transaction that can legitimately take a while, so a
-        // second writer waits for it rather than failing at once.
-        _connection.Execute("PRAGMA busy_timeout = 5000;");
-
-        var migratingInto = SchemaMigrator.GetUserVersion(_connection);
-        if (migratingInto > 0 && SchemaMigrator.NeedsMigrating(_connection))
+        try
         {
-            TryBackupBeforeUpgrade(databasePath, migratingInto, SchemaMigrator.LatestVersion);
-            UpgradedFrom = migratingInto;
-        }
+            _connection.Execute("PRAGMA foreign_keys = ON;");
 
-        try { SchemaMigrator.Migrate(_connection); }
+            // journal_mode is read back rather than assumed: a network or VM filesystem can refuse
+            // WAL and SQLite falls back to DELETE silently.
+            JournalMode = _connection.ExecuteScalar<string>("PRAGMA journal_mode = WAL;") ?? "unknown";
+
+            // FULL makes a power cut or a host crash during a save cost at most the transaction
+            // that was in flight, never the whole database.
+            _connection.Execute("PRAGMA synchronous = FULL;");
+
+            // A write is a multi-statement transaction that can legitimately take a while, so a
+            // second writer waits for it rather than failing at once.
+            _connection.Execute("PRAGMA busy_timeout = 5000;");
+
+            var migratingInto = SchemaMigrator.GetUserVersion(_connection);
+            if (migratingInto > 0 && SchemaMigrator.NeedsMigrating(_connection))
+            {
+                TryBackupBeforeUpgrade(databasePath, migratingInto, SchemaMigrator.LatestVersion);
+                UpgradedFrom = migratingInto;
+            }
+
+            SchemaMigrator.Migrate(_connection);
+        }
         catch
         {
             // A database that cannot be opened must not be left open against the next attempt.
@@ -608,8 +611,10 @@ public sealed class SqlitePartRepository : IPartRepository, IDatabaseMaintenance
             ? 1
             : survivor.Quantity + loserRows.Sum(m => m.Quantity);
 
+        // Each entry takes the count on from the one before, ending at the combined count.
+        var running = survivor.Quantity;
         foreach (var loser in loserRows)
-            WriteHistory(survivorId, survivor.Quantity, combined, now,
+            WriteHistory(survivorId, running, running = IsToolOwner(survivor.OwnerId) ? combined : running + loser.Quantity, now,
                 $"Merged {loser.ManufacturerPartNumber} at {Where(loser)} ({loser.Quantity} on hand)",
                 HistoryKind.Merge);
 
@@ -869,9 +874,10 @@ public sealed class SqlitePartRepository : IPartRepository, IDatabaseMaintenance
         public void Commit()
         {
             if (!_owns) return;
+            // Detached only once committed: a commit that throws leaves it for Dispose to roll back.
             var transaction = _repository._transaction!;
-            _repository._transaction = null;
             transaction.Commit();
+            _repository._transaction = null;
             transaction.Dispose();
         }
 

@@ -145,7 +145,7 @@ public static class SettingsService
             }
 
             var legacySettings = Path.Combine(legacy, "settings.json");
-            if (File.Exists(legacySettings))
+            if (File.Exists(legacySettings) && !File.Exists(SettingsPath))
             {
                 File.Copy(legacySettings, Path.Combine(home, "settings.json"));
                 adopted.Add("settings.json");

@@ -110,8 +110,8 @@ public sealed class ExcelImportService
             string partNumber = Text(sheet, r, columns, "partnumber");
             if (partNumber.Length == 0) continue;
 
-            string ownerCode = columns.ContainsKey("owner")
-                ? Text(sheet, r, columns, "owner")
+            string ownerCode = Text(sheet, r, columns, "owner") is { Length: > 0 } rowOwner
+                ? rowOwner
                 : sheetOwner;
             if (ownerCode.Length == 0)
             {

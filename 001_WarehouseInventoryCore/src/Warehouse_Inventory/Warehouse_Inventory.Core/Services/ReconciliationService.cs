@@ -228,6 +228,9 @@ public sealed class ReconciliationService
         Compare("vendor", "Vendor", existing.Vendor, row.Vendor);
         Compare("assignedto", "Assigned to", existing.AssignedTo, row.AssignedTo);
         Compare("serial", "Serial", existing.SerialNumber, row.SerialNumber);
+        // The Serial / Tag cell holds the asset tag only where a part has no serial, so a tag
+        // is compared, and taken, only when the cell holds one.
+        if (row.AssetTag.Length > 0) Compare("serial", "Asset tag", existing.AssetTag, row.AssetTag);
         Compare("section", "Section", existing.Section, row.Section);
         Compare("aisle", "Aisle", existing.Aisle, row.Aisle);
         Compare("quantity", "Quantity", existing.Quantity.ToString(), row.Quantity.ToString());
@@ -308,6 +311,7 @@ public sealed class ReconciliationService
         if (row.Has("vendor")) part.Vendor = row.Vendor;
         if (row.Has("assignedto")) part.AssignedTo = row.AssignedTo;
         if (row.Has("serial")) part.SerialNumber = row.SerialNumber;
+        if (row.Has("serial") && row.AssetTag.Length > 0) part.AssetTag = row.AssetTag;
         if (row.Has("description")) part.Description = row.Description;
         if (row.Has("section")) part.Section = row.Section;
         if (row.Has("aisle")) part.Aisle = row.Aisle;
