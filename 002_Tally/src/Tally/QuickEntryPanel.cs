@@ -567,8 +567,8 @@ public sealed class QuickEntryPanel : UserControl
         }
 
         // If the field changed after the last duplicate check, check now instead of
-        // letting stale information slip through.
-        if (CheckKey() != _lastCheckedKey)
+        // letting stale information slip through; a warning still on screen waits for its answer.
+        if (CheckKey() != _lastCheckedKey || _matchStrip.Visible)
         {
             CheckForExisting();
             if (_matchStrip.Visible)

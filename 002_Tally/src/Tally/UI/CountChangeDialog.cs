@@ -311,7 +311,7 @@ public sealed class CountChangeDialog : Form
         var amount = int.Parse(_amount.Text.Trim());
         Delta = _mode switch
         {
-            CountChangeMode.TookOut => -amount,
+            CountChangeMode.TookOut => target - _part.Quantity,
             CountChangeMode.PutBack => amount,
             _ => target - _part.Quantity,
         };

@@ -84,7 +84,7 @@ public sealed class SettingsDialog : Form
         Check(stack, "Check for updates when Tally starts", _settings.CheckForUpdatesOnStartup, (s, on) => s.CheckForUpdatesOnStartup = on);
 
         var feed = new TextBox { Width = UiTheme.Scaled(300), Text = _settings.UpdateFeedUrl ?? "" };
-        feed.Leave += (_, _) =>
+        feed.TextChanged += (_, _) =>
         {
             var value = feed.Text.Trim();
             if (value != (_settings.UpdateFeedUrl ?? "")) Change(s => s.UpdateFeedUrl = value.Length == 0 ? null : value);
