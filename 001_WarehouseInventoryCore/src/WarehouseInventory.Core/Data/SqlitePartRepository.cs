@@ -607,16 +607,21 @@ public sealed class SqlitePartRepository : IPartRepository, IDatabaseMaintenance
 
         // A tool is held, not counted - merging duplicate rows of one tool leaves one tool.
         // Stock rows are summed.
-        var combined = IsToolOwner(survivor.OwnerId)
+        var isTool = IsToolOwner(survivor.OwnerId);
+        var combined = isTool
             ? 1
             : survivor.Quantity + loserRows.Sum(m => m.Quantity);
 
         // Each entry takes the count on from the one before, ending at the combined count.
         var running = survivor.Quantity;
         foreach (var loser in loserRows)
-            WriteHistory(survivorId, running, running = IsToolOwner(survivor.OwnerId) ? combined : running + loser.Quantity, now,
+        {
+            var next = isTool ? combined : running + loser.Quantity;
+            WriteHistory(survivorId, running, next, now,
                 $"Merged {loser.ManufacturerPartNumber} at {Where(loser)} ({loser.Quantity} on hand)",
                 HistoryKind.Merge);
+            running = next;
+        }
 
         _connection.Execute("UPDATE CountHistory SET PartId = @survivorId WHERE PartId IN @losers;",
             new { survivorId, losers }, _transaction);
