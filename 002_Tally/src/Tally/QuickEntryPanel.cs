@@ -363,18 +363,18 @@ public sealed class QuickEntryPanel : UserControl
     private void ApplyFieldHelp()
     {
         Help(_owner, _ownerLabel, _toolsMode
-            ? "Which tool inventory this belongs to."
-            : "Which party the stock belongs to. Each one can be exported to its own sheet.");
-        Help(_manufacturer, null, "Who makes it — DeWalt, Mitsubishi Electric.\r\n\r\nPart of what identifies the part: the same number from two makers is two different parts.");
+            ? FieldHelp.ToolSet
+            : FieldHelp.Owner);
+        Help(_manufacturer, null, FieldHelp.Manufacturer);
         Help(_partNumber, _partNumberLabel, _toolsMode
-            ? "The tool's model number — DCF887.\r\n\r\nMatched ignoring case, spaces and dashes."
-            : "The maker's own part number.\r\n\r\nThis is the only identifier we have — there are no SKUs or barcodes — so it is matched ignoring case, spaces and dashes. FR-E840-0016 and \"fre840 0016\" are the same part.");
-        Help(_description, null, "What it is, in plain words. Searched along with the part number.");
-        Help(_section, null, "Where in the warehouse. Stays filled in between entries, since you walk one area at a time.");
-        Help(_aisle, null, "The aisle, shelf or bin within that section. Also stays filled in between entries.");
-        Help(_quantity, _quantityLabel, "How many are on hand right now.\r\n\r\nLeave blank for zero — an empty bin. After this, quantities change through a box that shows you the before and after.");
-        Help(_assignedTo, _assignedToLabel, "Who is holding this tool right now.\r\n\r\nLeave blank if it is back in the crib. Every handover is recorded in the tool's history.");
-        Help(_serial, _serialLabel, "The maker's serial number, if it has a readable one.\r\n\r\nMost parts do not — leave it blank. A tool without one is given an asset tag (T-0001) so two identical tools can still be told apart.");
+            ? FieldHelp.Model
+            : FieldHelp.PartNumber);
+        Help(_description, null, FieldHelp.Description);
+        Help(_section, null, FieldHelp.Section);
+        Help(_aisle, null, FieldHelp.Aisle);
+        Help(_quantity, _quantityLabel, FieldHelp.Quantity);
+        Help(_assignedTo, _assignedToLabel, FieldHelp.AssignedTo);
+        Help(_serial, _serialLabel, FieldHelp.Serial);
 
         _tips.SetToolTip(_add, "Saves the row and goes back to the part number, ready for the next one.");
     }
@@ -416,12 +416,12 @@ public sealed class QuickEntryPanel : UserControl
         _partNumberLabel.Text = tool ? "Model" : "Manufacturer Part #";
 
         Help(_partNumber, _partNumberLabel, tool
-            ? "The tool's model number — DCF887.\r\n\r\nMatched ignoring case, spaces and dashes."
-            : "The maker's own part number.\r\n\r\nThis is the only identifier we have — there are no SKUs or barcodes — so it is matched ignoring case, spaces and dashes. FR-E840-0016 and \"fre840 0016\" are the same part.");
+            ? FieldHelp.Model
+            : FieldHelp.PartNumber);
 
         Help(_owner, _ownerLabel, tool
-            ? "Which tool inventory this belongs to."
-            : "Which party the stock belongs to. Each one can be exported to its own sheet.");
+            ? FieldHelp.ToolSet
+            : FieldHelp.Owner);
 
         ApplyHint();
     }

@@ -222,10 +222,10 @@ public sealed class SqlitePartRepository : IPartRepository, IDatabaseMaintenance
     private HashSet<int> PartIdsNeedingReorder(IReadOnlyCollection<int> ownerIds)
     {
         const string sql =
-            @"SELECT p.Id, p.OwnerId, p.ManufacturerPartNumber, p.Description, p.Section, p.Aisle, p.Quantity, p.Minimum, p.Maximum, p.UnitOfMeasure, p.Notes, p.Manufacturer, p.Vendor, p.AssignedTo, p.SerialNumber, p.AssetTag, p.NormManufacturer, p.NormPartNumber, p.NormAssignedTo, p.NormToolKey, p.CreatedUtc, p.UpdatedUtc, o.Code AS OwnerCode, o.Kind AS OwnerKind FROM Parts p JOIN Owners o ON o.Id = p.OwnerId
+            $@"SELECT {PartColumns} FROM Parts p JOIN Owners o ON o.Id = p.OwnerId
                     WHERE p.OwnerId IN @ownerIds;";
         const string allSql =
-            @"SELECT p.Id, p.OwnerId, p.ManufacturerPartNumber, p.Description, p.Section, p.Aisle, p.Quantity, p.Minimum, p.Maximum, p.UnitOfMeasure, p.Notes, p.Manufacturer, p.Vendor, p.AssignedTo, p.SerialNumber, p.AssetTag, p.NormManufacturer, p.NormPartNumber, p.NormAssignedTo, p.NormToolKey, p.CreatedUtc, p.UpdatedUtc, o.Code AS OwnerCode, o.Kind AS OwnerKind FROM Parts p JOIN Owners o ON o.Id = p.OwnerId;";
+            $@"SELECT {PartColumns} FROM Parts p JOIN Owners o ON o.Id = p.OwnerId;";
 
         var parts = ownerIds.Count == 0
             ? _connection.Query<Part>(allSql, transaction: _transaction).ToList()
@@ -239,12 +239,12 @@ public sealed class SqlitePartRepository : IPartRepository, IDatabaseMaintenance
     }
 
     public Part? GetById(int id) => _connection.QuerySingleOrDefault<Part>(
-        @"SELECT p.Id, p.OwnerId, p.ManufacturerPartNumber, p.Description, p.Section, p.Aisle, p.Quantity, p.Minimum, p.Maximum, p.UnitOfMeasure, p.Notes, p.Manufacturer, p.Vendor, p.AssignedTo, p.SerialNumber, p.AssetTag, p.NormManufacturer, p.NormPartNumber, p.NormAssignedTo, p.NormToolKey, p.CreatedUtc, p.UpdatedUtc, o.Code AS OwnerCode, o.Kind AS OwnerKind FROM Parts p JOIN Owners o ON o.Id = p.OwnerId WHERE p.Id = @id;",
+        $@"SELECT {PartColumns} FROM Parts p JOIN Owners o ON o.Id = p.OwnerId WHERE p.Id = @id;",
         new { id }, transaction: _transaction);
 
     public IReadOnlyList<Part> FindByPartNumber(int ownerId, string manufacturerPartNumber) =>
         _connection.Query<Part>(
-            @"SELECT p.Id, p.OwnerId, p.ManufacturerPartNumber, p.Description, p.Section, p.Aisle, p.Quantity, p.Minimum, p.Maximum, p.UnitOfMeasure, p.Notes, p.Manufacturer, p.Vendor, p.AssignedTo, p.SerialNumber, p.AssetTag, p.NormManufacturer, p.NormPartNumber, p.NormAssignedTo, p.NormToolKey, p.CreatedUtc, p.UpdatedUtc, o.Code AS OwnerCode, o.Kind AS OwnerKind
+            $@"SELECT {PartColumns}
                  FROM Parts p
                  JOIN Owners o ON o.Id = p.OwnerId
                 WHERE p.OwnerId = @ownerId
@@ -254,7 +254,7 @@ public sealed class SqlitePartRepository : IPartRepository, IDatabaseMaintenance
 
     public Part? FindExact(int ownerId, string manufacturerPartNumber, string section, string aisle) =>
         _connection.QueryFirstOrDefault<Part>(
-            @"SELECT p.Id, p.OwnerId, p.ManufacturerPartNumber, p.Description, p.Section, p.Aisle, p.Quantity, p.Minimum, p.Maximum, p.UnitOfMeasure, p.Notes, p.Manufacturer, p.Vendor, p.AssignedTo, p.SerialNumber, p.AssetTag, p.NormManufacturer, p.NormPartNumber, p.NormAssignedTo, p.NormToolKey, p.CreatedUtc, p.UpdatedUtc, o.Code AS OwnerCode, o.Kind AS OwnerKind
+            $@"SELECT {PartColumns}
                  FROM Parts p
                  JOIN Owners o ON o.Id = p.OwnerId
                 WHERE p.OwnerId = @ownerId
@@ -517,7 +517,7 @@ public sealed class SqlitePartRepository : IPartRepository, IDatabaseMaintenance
         };
 
         return _connection.QueryFirstOrDefault<Part>(
-            @"SELECT p.Id, p.OwnerId, p.ManufacturerPartNumber, p.Description, p.Section, p.Aisle, p.Quantity, p.Minimum, p.Maximum, p.UnitOfMeasure, p.Notes, p.Manufacturer, p.Vendor, p.AssignedTo, p.SerialNumber, p.AssetTag, p.NormManufacturer, p.NormPartNumber, p.NormAssignedTo, p.NormToolKey, p.CreatedUtc, p.UpdatedUtc, o.Code AS OwnerCode, o.Kind AS OwnerKind
+            $@"SELECT {PartColumns}
                  FROM Parts p
                  JOIN Owners o ON o.Id = p.OwnerId
                 WHERE p.OwnerId = @OwnerId
@@ -541,7 +541,7 @@ public sealed class SqlitePartRepository : IPartRepository, IDatabaseMaintenance
         var makerKey = PartIdentity.Normalize(manufacturer);
 
         return _connection.Query<Part>(
-            @"SELECT p.Id, p.OwnerId, p.ManufacturerPartNumber, p.Description, p.Section, p.Aisle, p.Quantity, p.Minimum, p.Maximum, p.UnitOfMeasure, p.Notes, p.Manufacturer, p.Vendor, p.AssignedTo, p.SerialNumber, p.AssetTag, p.NormManufacturer, p.NormPartNumber, p.NormAssignedTo, p.NormToolKey, p.CreatedUtc, p.UpdatedUtc, o.Code AS OwnerCode, o.Kind AS OwnerKind
+            $@"SELECT {PartColumns}
                  FROM Parts p
                  JOIN Owners o ON o.Id = p.OwnerId
                 WHERE p.NormPartNumber = @normPart
@@ -592,12 +592,12 @@ public sealed class SqlitePartRepository : IPartRepository, IDatabaseMaintenance
         using var scope = BeginWork();
 
         var survivor = _connection.QuerySingleOrDefault<Part>(
-            @"SELECT p.Id, p.OwnerId, p.ManufacturerPartNumber, p.Description, p.Section, p.Aisle, p.Quantity, p.Minimum, p.Maximum, p.UnitOfMeasure, p.Notes, p.Manufacturer, p.Vendor, p.AssignedTo, p.SerialNumber, p.AssetTag, p.NormManufacturer, p.NormPartNumber, p.NormAssignedTo, p.NormToolKey, p.CreatedUtc, p.UpdatedUtc, o.Code AS OwnerCode, o.Kind AS OwnerKind FROM Parts p JOIN Owners o ON o.Id = p.OwnerId WHERE p.Id = @survivorId;",
+            $@"SELECT {PartColumns} FROM Parts p JOIN Owners o ON o.Id = p.OwnerId WHERE p.Id = @survivorId;",
             new { survivorId }, _transaction)
             ?? throw new InvalidOperationException($"Part {survivorId} not found.");
 
         var loserRows = _connection.Query<Part>(
-            @"SELECT p.Id, p.OwnerId, p.ManufacturerPartNumber, p.Description, p.Section, p.Aisle, p.Quantity, p.Minimum, p.Maximum, p.UnitOfMeasure, p.Notes, p.Manufacturer, p.Vendor, p.AssignedTo, p.SerialNumber, p.AssetTag, p.NormManufacturer, p.NormPartNumber, p.NormAssignedTo, p.NormToolKey, p.CreatedUtc, p.UpdatedUtc, o.Code AS OwnerCode, o.Kind AS OwnerKind FROM Parts p JOIN Owners o ON o.Id = p.OwnerId WHERE p.Id IN @losers;",
+            $@"SELECT {PartColumns} FROM Parts p JOIN Owners o ON o.Id = p.OwnerId WHERE p.Id IN @losers;",
             new { losers }, _transaction).ToList();
 
         var foreign = loserRows.FirstOrDefault(row => row.OwnerId != survivor.OwnerId);
@@ -687,7 +687,7 @@ public sealed class SqlitePartRepository : IPartRepository, IDatabaseMaintenance
     private void RememberLevelsAcrossLocations(Part part, DateTime now)
     {
         var others = _connection.Query<Part>(
-            @"SELECT p.Id, p.OwnerId, p.ManufacturerPartNumber, p.Description, p.Section, p.Aisle, p.Quantity, p.Minimum, p.Maximum, p.UnitOfMeasure, p.Notes, p.Manufacturer, p.Vendor, p.AssignedTo, p.SerialNumber, p.AssetTag, p.NormManufacturer, p.NormPartNumber, p.NormAssignedTo, p.NormToolKey, p.CreatedUtc, p.UpdatedUtc, o.Code AS OwnerCode, o.Kind AS OwnerKind
+            $@"SELECT {PartColumns}
                  FROM Parts p
                  JOIN Owners o ON o.Id = p.OwnerId
                 WHERE p.OwnerId = @OwnerId
@@ -765,7 +765,7 @@ public sealed class SqlitePartRepository : IPartRepository, IDatabaseMaintenance
 
     public IReadOnlyList<CountHistoryEntry> GetHistoryForPart(int partId, int limit = 500) =>
         _connection.Query<CountHistoryEntry>(
-            @"SELECT h.Id, h.PartId, h.PreviousQuantity, h.NewQuantity, h.ChangedUtc, h.Note, h.Kind, o.Code AS OwnerCode, p.ManufacturerPartNumber, p.Section, p.Aisle
+            $@"SELECT {HistoryColumns}
                  FROM CountHistory h
                  JOIN Parts p  ON p.Id = h.PartId
                  JOIN Owners o ON o.Id = p.OwnerId

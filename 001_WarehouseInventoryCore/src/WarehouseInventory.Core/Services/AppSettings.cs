@@ -137,7 +137,7 @@ public static class SettingsService
 
             if (File.Exists(legacyDatabase))
             {
-                foreach (var (staged, put) in StageDatabaseSet(legacyDatabase, Path.Combine(home, "inventory.db")))
+                foreach (var (staged, put) in StageDatabaseSet(legacyDatabase, homeDatabase))
                 {
                     File.Move(staged, put, overwrite: true);
                     adopted.Add(Path.GetFileName(put));
@@ -147,7 +147,7 @@ public static class SettingsService
             var legacySettings = Path.Combine(legacy, "settings.json");
             if (File.Exists(legacySettings) && !File.Exists(SettingsPath))
             {
-                File.Copy(legacySettings, Path.Combine(home, "settings.json"));
+                File.Copy(legacySettings, SettingsPath);
                 adopted.Add("settings.json");
             }
 
@@ -606,7 +606,7 @@ public sealed class BackupService(IDatabaseMaintenance maintenance)
             throw new FileNotFoundException("Backup not found.", backupPath);
         }
 
-        var safety = Path.Combine(BackupFolder, $"{Prefix}{DateTime.Now:yyyyMMdd-HHmmss}-replaced.db");
+        var safety = Path.Combine(BackupFolder, $"{Prefix}{DateTime.Now.ToString(StampFormat)}-replaced.db");
         Directory.CreateDirectory(BackupFolder);
         if (File.Exists(databasePath))
         {

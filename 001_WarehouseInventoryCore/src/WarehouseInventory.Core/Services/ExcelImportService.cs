@@ -201,7 +201,7 @@ public sealed class ExcelImportService
     // match "ID" by alias, but its cells mean whatever they mean - product numbers, purchase
     // orders - and must never be read as ours.
     private static bool IsOurIdHeader(string header) =>
-        string.Equals(StripWhitespace(header), StripWhitespace("ID (do not edit)"),
+        string.Equals(StripWhitespace(header), StripWhitespace(ExcelExportService.IdHeader),
                       StringComparison.OrdinalIgnoreCase);
 
     // "ID (do not edit)" and "ID(do not edit)" are the same column.
