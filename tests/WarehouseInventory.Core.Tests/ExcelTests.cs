@@ -16,7 +16,7 @@ public sealed class ExcelTests : IDisposable
     private string Export(SheetLayout layout, bool history = false, params int[] owners) =>
         new ExcelExportService(Repo).Export(new ExportOptions
         {
-            FilePath = _db.Path_($"export-{layout}.xlsx"), Layout = layout, OwnerIds = owners, IncludeHistorySheet = history,
+            FilePath = _db.PathOf($"export-{layout}.xlsx"), Layout = layout, OwnerIds = owners, IncludeHistorySheet = history,
         });
 
     [Fact] // J15
@@ -85,7 +85,7 @@ public sealed class ExcelTests : IDisposable
     public void Unknown_owners_gone_ids_and_two_rows_for_one_part_are_not_applied_blindly()
     {
         var sr = Repo.Search(PartFilter.All).Single(p => p.ManufacturerPartNumber == "SR-T20");
-        var file = _db.Path_("hand.xlsx");
+        var file = _db.PathOf("hand.xlsx");
         using (var workbook = new XLWorkbook())
         {
             var sheet = workbook.AddWorksheet("Sheet1");

@@ -11,7 +11,7 @@ public sealed class TempDatabase : IDisposable
 
     public TempDatabase() => Repository = new SqlitePartRepository(Path.Combine(Folder, "inventory.db"));
 
-    public string Path_(string name) => Path.Combine(Folder, name);
+    public string PathOf(string name) => Path.Combine(Folder, name);
 
     public Owner Owner(string code) => Repository.GetOwners(true).Single(o => o.Code == code);
 

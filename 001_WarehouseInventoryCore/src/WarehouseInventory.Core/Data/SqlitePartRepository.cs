@@ -44,11 +44,11 @@ public sealed class SqlitePartRepository : IPartRepository, IDatabaseMaintenance
             // second writer waits for it rather than failing at once.
             _connection.Execute("PRAGMA busy_timeout = 5000;");
 
-            var migratingInto = SchemaMigrator.GetUserVersion(_connection);
-            if (migratingInto > 0 && SchemaMigrator.NeedsMigrating(_connection))
+            var migratingFrom = SchemaMigrator.GetUserVersion(_connection);
+            if (migratingFrom > 0 && SchemaMigrator.NeedsMigrating(_connection))
             {
-                TryBackupBeforeUpgrade(databasePath, migratingInto, SchemaMigrator.LatestVersion);
-                UpgradedFrom = migratingInto;
+                TryBackupBeforeUpgrade(databasePath, migratingFrom, SchemaMigrator.LatestVersion);
+                UpgradedFrom = migratingFrom;
             }
 
             SchemaMigrator.Migrate(_connection);
@@ -720,8 +720,8 @@ public sealed class SqlitePartRepository : IPartRepository, IDatabaseMaintenance
     {
         var fromPart = from.Trim().Length == 0 ? "(nobody)" : from.Trim();
         var toPart = to.Trim().Length == 0 ? "(nobody)" : to.Trim();
-        var base_ = "Assigned: " + fromPart + " → " + toPart;
-        return note.Trim().Length == 0 ? base_ : base_ + " (" + note.Trim() + ")";
+        var handover = "Assigned: " + fromPart + " → " + toPart;
+        return note.Trim().Length == 0 ? handover : handover + " (" + note.Trim() + ")";
     }
 
     // Whether the owner holds tools rather than counted stock; an unknown owner is not.

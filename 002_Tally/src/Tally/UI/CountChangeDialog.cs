@@ -221,10 +221,10 @@ public sealed class CountChangeDialog : Form
 
         // The rest of the group is unchanged, so swap this place's old
         // count for the new one to see what the whole part ends up as.
-        var others = _group.TotalQuantity;
-        var result = others - _part.Quantity + target;
+        var total = _group.TotalQuantity;
+        var result = total - _part.Quantity + target;
 
-        _total.Text = $"Total for this part: {others} → {result}" +
+        _total.Text = $"Total for this part: {total} → {result}" +
                       (_group.Minimum is { } minimum && result < minimum
                           ? $"   ·   below the minimum of {minimum}"
                           : "");
