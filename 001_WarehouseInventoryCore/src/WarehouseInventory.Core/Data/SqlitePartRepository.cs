@@ -678,7 +678,7 @@ public sealed class SqlitePartRepository : IPartRepository, IDatabaseMaintenance
         if (survivor.Notes.Trim().Length > 0) notes.Add(survivor.Notes.Trim());
         foreach (var note in losers.Select(l => l.Notes.Trim()))
             if (note.Length > 0 && !notes.Contains(note, StringComparer.Ordinal)) notes.Add(note);
-        if (notes.Count > 1) survivor.Notes = String.Join(Environment.NewLine, notes);
+        if (notes.Count > 1) survivor.Notes = string.Join(Environment.NewLine, notes);
         else if (notes.Count == 1 && survivor.Notes.Trim().Length == 0) survivor.Notes = notes[0];
     }
 

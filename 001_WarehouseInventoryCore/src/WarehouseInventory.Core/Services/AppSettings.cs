@@ -528,8 +528,7 @@ public sealed class BackupService(IDatabaseMaintenance maintenance)
             safeReason = "manual";
         }
 
-        var folder = BackupFolder;
-        var destination = Path.Combine(folder, $"{Prefix}{DateTime.Now.ToString(StampFormat)}-{safeReason}.db");
+        var destination = Path.Combine(BackupFolder, $"{Prefix}{DateTime.Now.ToString(StampFormat)}-{safeReason}.db");
 
         maintenance.BackupTo(destination);
         if (!SuspendPruning)
@@ -657,7 +656,7 @@ public sealed class BackupService(IDatabaseMaintenance maintenance)
         {
             try
             {
-                System.IO.File.Delete(old.Path);
+                File.Delete(old.Path);
             }
             catch (IOException)
             {
@@ -705,8 +704,7 @@ public static class CountChangePolicy
     {
         var delta = to - from;
         var sign = delta > 0 ? "+" : delta < 0 ? "−" : "";
-        return $"{from} → {to}   ({sign}{Math.Abs(delta)}"
-            + ")";
+        return $"{from} → {to}   ({sign}{Math.Abs(delta)})";
     }
 
     /// <summary>The reason shown when a large change is asked about.</summary>

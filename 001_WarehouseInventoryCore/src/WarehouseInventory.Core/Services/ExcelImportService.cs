@@ -63,7 +63,7 @@ public sealed class ExcelImportService
 
     public ImportResult Read(string filePath)
     {
-        if (!System.IO.File.Exists(filePath))
+        if (!File.Exists(filePath))
             throw new FileNotFoundException("Workbook not found.", filePath);
 
         var result = new ImportResult();

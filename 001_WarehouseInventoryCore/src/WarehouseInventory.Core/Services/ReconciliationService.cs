@@ -185,7 +185,7 @@ public sealed class ReconciliationService
         // Without a Count column a new part counts as one on hand, unless its owner is
         // explicitly not a tool inventory, in which case it counts as none.
         int quantity = row.Has("quantity") ? row.Quantity
-            : owner.IsToolInventory != false ? 1
+            : owner.IsToolInventory ? 1
             : 0;
 
         return new Part

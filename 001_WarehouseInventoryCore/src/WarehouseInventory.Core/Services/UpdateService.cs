@@ -39,7 +39,7 @@ public sealed class UpdateService
         using HttpResponseMessage response = await _http.SendAsync(request, cancellation).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         UpdateManifest manifest = ParseManifest(await response.Content.ReadAsStringAsync(cancellation).ConfigureAwait(false));
-        return new UpdateCheck(Normalize(installed), Version.Parse(manifest.Version)!, manifest);
+        return new UpdateCheck(Normalize(installed), Version.Parse(manifest.Version), manifest);
     }
 
     /// <summary>Reads and validates a manifest, naming the problem rather than returning nulls.
