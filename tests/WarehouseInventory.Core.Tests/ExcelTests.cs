@@ -19,7 +19,7 @@ public sealed class ExcelTests : IDisposable
             FilePath = _db.PathOf($"export-{layout}.xlsx"), Layout = layout, OwnerIds = owners, IncludeHistorySheet = history,
         });
 
-    [Fact] // J15
+    [Fact]
     public void Export_writes_a_sheet_per_owner_or_one_sheet_with_the_reorder_and_history_sheets()
     {
         using (var perOwner = new XLWorkbook(Export(SheetLayout.OneSheetPerOwner, history: true)))
@@ -38,7 +38,7 @@ public sealed class ExcelTests : IDisposable
         Assert.Equal("Inventory_MEUS-MTA_2026-01-31.xlsx", ExportOptions.SuggestFileName(["MEUS", "MTA"], new DateTime(2026, 1, 31)));
     }
 
-    [Fact] // J14
+    [Fact]
     public void An_edited_export_reads_back_as_new_changed_and_missing_rows_and_applies()
     {
         var file = Export(SheetLayout.OneSheetPerOwner);
@@ -81,7 +81,7 @@ public sealed class ExcelTests : IDisposable
         Assert.Contains(parts, p => p.AssetTag == "T-0050");
     }
 
-    [Fact] // J14: rows that cannot be matched safely are left for the person to decide
+    [Fact] // rows that cannot be matched safely are left for the person to decide
     public void Unknown_owners_gone_ids_and_two_rows_for_one_part_are_not_applied_blindly()
     {
         var sr = Repo.Search(PartFilter.All).Single(p => p.ManufacturerPartNumber == "SR-T20");

@@ -11,7 +11,7 @@ public sealed class RepositoryTests : IDisposable
 
     public void Dispose() => _db.Dispose();
 
-    [Fact] // J1
+    [Fact]
     public void A_new_database_holds_the_demo_owners_and_the_demo_seeds_it_once()
     {
         var owners = Repo.GetOwners();
@@ -28,7 +28,7 @@ public sealed class RepositoryTests : IDisposable
         Assert.Contains(parts, p => p.AssetTag == "T-0001");
     }
 
-    [Fact] // J1: reopening a current file migrates nothing and keeps what it holds
+    [Fact] // reopening a current file migrates nothing and keeps what it holds
     public void Reopening_keeps_the_data_and_leaves_the_schema_as_it_is()
     {
         _db.Add("MEUS", "SR-T20", 5);
@@ -41,7 +41,7 @@ public sealed class RepositoryTests : IDisposable
         Assert.Equal("ok", reopened.CheckIntegrity());
     }
 
-    [Fact] // J3
+    [Fact]
     public void Search_filters_by_text_owner_place_and_below_minimum()
     {
         _db.Add("MEUS", "SR-T20", 48, section: "A", aisle: "03", minimum: 10);
@@ -57,7 +57,7 @@ public sealed class RepositoryTests : IDisposable
         Assert.Equal(["01", "02"], Repo.GetAisles("R"));
     }
 
-    [Fact] // J3: the reorder filter reads the total of a part kept in several places
+    [Fact] // the reorder filter reads the total of a part kept in several places
     public void Below_minimum_counts_every_place_a_part_is_kept()
     {
         _db.Add("MEUS", "SR-T20", 3, aisle: "01", minimum: 10);
@@ -66,7 +66,7 @@ public sealed class RepositoryTests : IDisposable
         Assert.All(Repo.Search(PartFilter.All), p => Assert.Equal(10, p.Minimum));
     }
 
-    [Fact] // J4
+    [Fact]
     public void Saving_a_part_trims_it_recognises_it_however_typed_and_tags_a_tool_without_serial()
     {
         var saved = _db.Add("MEUS", " FR-E840-0016 ", 3, manufacturer: "Mitsubishi Electric");
@@ -90,7 +90,7 @@ public sealed class RepositoryTests : IDisposable
         Assert.Equal(["Sam"], Repo.GetAssignees());
     }
 
-    [Fact] // J4, J8: what the repository refuses
+    [Fact] // what the repository refuses
     public void Saving_refuses_a_blank_part_number_a_negative_count_and_a_part_that_is_gone()
     {
         var part = _db.Add("MEUS", "SR-T20", 4);
@@ -104,7 +104,7 @@ public sealed class RepositoryTests : IDisposable
         Assert.Throws<InvalidOperationException>(() => Repo.Save(part));
     }
 
-    [Fact] // J6, J11
+    [Fact]
     public void A_count_change_is_kept_in_history_and_the_last_one_can_be_undone_once()
     {
         var part = _db.Add("MEUS", "SR-T20", 10);
@@ -121,7 +121,7 @@ public sealed class RepositoryTests : IDisposable
         Assert.Throws<InvalidOperationException>(() => Repo.SetQuantity(999, 1));
     }
 
-    [Fact] // J11: a handover or a move is not a count, and is not undone as one
+    [Fact] // a handover or a move is not a count, and is not undone as one
     public void Undo_refuses_when_the_last_entry_is_not_a_count_change()
     {
         var tool = _db.Add("TOOLS", "DCF887", 1);
@@ -131,7 +131,7 @@ public sealed class RepositoryTests : IDisposable
         Assert.Null(Repo.UndoLastCountChange(12345));
     }
 
-    [Fact] // J7
+    [Fact]
     public void A_handover_is_recorded_in_the_tools_history_and_the_crib_clears_the_holder()
     {
         var tool = _db.Add("TOOLS", "DCF887", 1, assignedTo: "Sam");
@@ -146,7 +146,7 @@ public sealed class RepositoryTests : IDisposable
         Assert.Equal("", Repo.GetById(tool.Id)!.AssignedTo);
     }
 
-    [Fact] // J10
+    [Fact]
     public void Stock_moves_between_places_of_one_part_only()
     {
         var a = _db.Add("MEUS", "SR-T20", 10, aisle: "01");
@@ -163,7 +163,7 @@ public sealed class RepositoryTests : IDisposable
         Assert.Throws<ArgumentException>(() => Repo.MoveQuantity(a.Id, a.Id, 1));
     }
 
-    [Fact] // J12
+    [Fact]
     public void A_deleted_part_is_listed_with_its_last_note_and_its_history_stays()
     {
         var part = _db.Add("Repair", "FUSE-CC", 5);
@@ -176,7 +176,7 @@ public sealed class RepositoryTests : IDisposable
         Assert.NotEqual(part.Id, _db.Add("Repair", "NEW").Id);
     }
 
-    [Fact] // J13
+    [Fact]
     public void Duplicates_written_two_ways_are_found_and_merged_into_one()
     {
         var kept = _db.Add("MEUS", "FR-E840-0016", 3, minimum: 5);
@@ -195,7 +195,7 @@ public sealed class RepositoryTests : IDisposable
         Assert.Empty(new DuplicateFinder(Repo).Find());
     }
 
-    [Fact] // J13: tools with no serial under one holder are flagged, and merging them leaves one tool
+    [Fact] // tools with no serial under one holder are flagged, and merging them leaves one tool
     public void Tools_listed_twice_are_flagged_and_rows_of_two_owners_are_never_merged()
     {
         var a = _db.Add("TOOLS", "DCF887", 1, assignedTo: "Sam");

@@ -23,7 +23,7 @@ public sealed class SettingsAndFilesTests : IDisposable
         Directory.Delete(_legacy, true);
     }
 
-    [Fact] // J16
+    [Fact]
     public void Settings_are_written_through_update_and_read_back()
     {
         var live = SettingsService.Load();
@@ -38,7 +38,7 @@ public sealed class SettingsAndFilesTests : IDisposable
         Assert.True(again.StatusColors.IsDefault);
     }
 
-    [Fact] // J16: older files spell colour with a u; an unreadable file is the defaults
+    [Fact] // older files spell colour with a u; an unreadable file is the defaults
     public void Legacy_colour_keys_are_taken_over_and_a_broken_file_reads_as_defaults()
     {
         File.WriteAllText(SettingsService.SettingsPath, """{ "ColourRowsByStatus": false, "LastExportColourCoding": false }""");
@@ -50,7 +50,7 @@ public sealed class SettingsAndFilesTests : IDisposable
         Assert.True(SettingsService.Load().ColorRowsByStatus);
     }
 
-    [Fact] // J1
+    [Fact]
     public void Legacy_data_is_adopted_once_and_never_over_a_home_database()
     {
         File.WriteAllText(Path.Combine(_legacy, "inventory.db"), "db");
@@ -63,7 +63,7 @@ public sealed class SettingsAndFilesTests : IDisposable
         Assert.Empty(SettingsService.AdoptLegacyDataIfPresent());
     }
 
-    [Fact] // J1: a settings file still naming the legacy database is brought home on request
+    [Fact] // a settings file still naming the legacy database is brought home on request
     public void A_database_named_in_the_legacy_folder_is_brought_home_keeping_the_one_there()
     {
         var legacyDb = Path.Combine(_legacy, "inventory.db");
@@ -79,7 +79,7 @@ public sealed class SettingsAndFilesTests : IDisposable
         Assert.Null(SettingsService.Load().DatabasePath);
     }
 
-    [Fact] // J18
+    [Fact]
     public void Backups_are_taken_pruned_and_restored_keeping_what_they_replace()
     {
         using var db = new TempDatabase();
@@ -115,7 +115,7 @@ public sealed class SettingsAndFilesTests : IDisposable
             });
     }
 
-    [Fact] // J19
+    [Fact]
     public async Task An_update_is_offered_downloaded_and_refused_when_its_hash_is_wrong()
     {
         byte[] installer = [1, 2, 3, 4];

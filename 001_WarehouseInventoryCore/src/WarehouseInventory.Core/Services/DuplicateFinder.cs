@@ -5,9 +5,9 @@ namespace WarehouseInventory.Core.Services;
 
 /// <summary>Finds parts that look like they have been entered twice, which is how duplicates get in.</summary>
 /// <remarks>
-/// Tools are never made one row: the serial number tells same and different apart (CG10), so two
+/// Tools are never made one row: the serial number tells same and different apart, so two
 /// tools only count as duplicates when that is uncertain. Materials go by the supplier's number,
-/// and part is matched before case: "C-999" and "c-999" can be one material. SM-1104 [SPEC]
+/// and part is matched before case: "C-999" and "c-999" can be one material.
 /// </remarks>
 public sealed class DuplicateFinder
 {
@@ -17,7 +17,7 @@ public sealed class DuplicateFinder
     public DuplicateFinder(IPartRepository repository) => _repository = repository;
 
     /// <summary>
-    /// Every set of likely duplicates, sorted by owner then part number (a stable order for log 05).
+    /// Every set of likely duplicates, sorted by owner then part number (a stable order).
     /// <paramref name="scope"/> limits the search; no scope searches everything.
     /// </summary>
     public IReadOnlyList<DuplicateGroup> Find(PartFilter? scope = null)
@@ -55,7 +55,7 @@ public sealed class DuplicateFinder
                     continue;
                 }
                 // Only a spelling difference, on its own, is a duplicate: several stock rows under
-                // one supplier number are the part in several places (SM-0416).
+                // one supplier number are the part in several places.
                 if (ReasonFor(rows) == DuplicateReason.SpeltDifferently)
                 {
                     groups.Add(new DuplicateGroup(DuplicateReason.SpeltDifferently, rows));
