@@ -4,7 +4,7 @@ namespace WarehouseInventory.App;
 /// Plain-English notes shown when someone clicks the little "?" next to a field.
 /// </summary>
 /// <remarks>
-/// These are ordinary constants shared by AddRecordDialog and EditRecordDialog rather than being
+/// These are ordinary constants shared by the entry row and the grid's headings rather than being
 /// repeated in each dialog, so the two never drift apart - the same field should be explained in
 /// the same words whether it is being added or changed. A plain static class with const strings,
 /// not a resource file: there is no localisation to support, and that is the simpler trade-off.

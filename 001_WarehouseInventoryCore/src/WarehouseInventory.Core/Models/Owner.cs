@@ -1,7 +1,7 @@
 namespace WarehouseInventory.Core.Models;
 
 /// <summary>
-/// One folder of the part catalogue. DISPLAYORDER keeps them in the order they were set up
+/// One folder of the part catalogue. DisplayOrder keeps them in the order they were set up
 /// (and survives renames).
 /// </summary>
 public sealed class Owner

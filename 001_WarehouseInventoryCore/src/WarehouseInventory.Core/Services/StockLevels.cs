@@ -66,7 +66,7 @@ public sealed class PartGroup
 public static class StockLevels
 {
     /// <summary>The part's identity within its owner (makers and part numbers match however
-    /// they were typed), and nothing else: where it lives is its LOCATIONS.</summary>
+    /// they were typed), and nothing else: where it lives is its Locations.</summary>
     public static string KeyFor(Part part) => part.OwnerId + "|" + PartIdentity.Normalize(part.Manufacturer) + "|" + PartIdentity.Normalize(part.ManufacturerPartNumber);
 
     /// <summary>One entry per part, with its locations in a stable order (section, aisle, id).</summary>
