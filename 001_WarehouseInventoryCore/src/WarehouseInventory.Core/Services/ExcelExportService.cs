@@ -78,7 +78,7 @@ public sealed class ExcelExportService
             WriteHistorySheet(workbook, _repository.GetHistory(ownerIds, limit: 5000));
         }
 
-        string directory = Path.GetDirectoryName(Path.GetFullPath(options.FilePath));
+        string? directory = Path.GetDirectoryName(Path.GetFullPath(options.FilePath));
         if (!string.IsNullOrEmpty(directory))
         {
             Directory.CreateDirectory(directory);
@@ -132,7 +132,7 @@ public sealed class ExcelExportService
             {
                 columns.Add(("Total (all locations)", (c, p) =>
                 {
-                    PartGroup group = Group(groups, p);
+                    PartGroup? group = Group(groups, p);
                     if (group is null || !group.IsSplit)
                     {
                         return;
@@ -220,7 +220,7 @@ public sealed class ExcelExportService
         FinishSheet(sheet, columns.Count, row, parts.Count);
     }
 
-    private static PartGroup Group(IReadOnlyDictionary<int, PartGroup> groups, Part part)
+    private static PartGroup? Group(IReadOnlyDictionary<int, PartGroup> groups, Part part)
         => groups.TryGetValue(part.Id, out PartGroup? group) ? group : null;
 
     private static StockStatus StatusOf(IReadOnlyDictionary<int, PartGroup> groups, Part part)
