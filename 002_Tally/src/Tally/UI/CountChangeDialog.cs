@@ -308,13 +308,8 @@ public sealed class CountChangeDialog : Form
         NewQuantity = target;
         Reason = _reason.Text.Trim();
 
-        var amount = int.Parse(_amount.Text.Trim());
-        Delta = _mode switch
-        {
-            CountChangeMode.TookOut => target - _part.Quantity,
-            CountChangeMode.PutBack => amount,
-            _ => target - _part.Quantity,
-        };
+        // A put-back's target is the count plus the amount, so every mode's change is the same difference.
+        Delta = target - _part.Quantity;
 
         // Without a reason given, record what happened in plain words.
         if (Reason.Length == 0)
